@@ -29,6 +29,19 @@ namespace Microsoft.Web.Management.Server
         Folder
     }
 
+    /// <summary>Where a connection points: the server, or a site on it.</summary>
+    public class ManagementConfigurationPath
+    {
+        public ManagementConfigurationPath(ConfigurationPathType pathType, string siteName)
+        {
+            PathType = pathType;
+            SiteName = siteName;
+        }
+
+        public ConfigurationPathType PathType { get; private set; }
+        public string SiteName { get; private set; }
+    }
+
     public class ModuleDefinition
     {
         public ModuleDefinition(string name, string clientModuleTypeName)

@@ -53,7 +53,7 @@ namespace CacheRight.Tests
             return "http://127.0.0.1:" + port + "/";
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Directory.Delete(Root, true);
         }

@@ -329,6 +329,8 @@ namespace CacheRightClient
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(772, 517);
             this.IsMdiContainer = true;
+            // The text box has the focus, so the form sees F3 only when it previews keys.
+            this.KeyPreview = true;
             this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.On_keydown);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.on_closing);
             this.Icon = global::CacheRightClient.Properties.Resource.icon;

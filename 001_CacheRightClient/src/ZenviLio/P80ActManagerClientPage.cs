@@ -468,7 +468,8 @@ namespace ZenviLio
             PropertyBag args = new PropertyBag();
             PropertyBag bret;
             IDataObject iData = Clipboard.GetDataObject();
-            if (iData.GetDataPresent(DataFormats.Text))
+            // GetDataObject gives null while the clipboard is empty.
+            if (iData != null && iData.GetDataPresent(DataFormats.Text))
             {
                 String cb2license = (String)iData.GetData(DataFormats.Text);
                 // Clipboard text of any other length is ignored, and the key box keeps what it
