@@ -74,7 +74,7 @@ namespace InetMgr
             ModuleDialogPage page = host.CreatePage();
             Form window = new Form();
             window.Text = "IIS Manager - " + host.Pages[0].Title + " - " + (args.Length > 0 ? args[0] : Environment.MachineName);
-            window.ClientSize = new Size(760, 420);
+            window.ClientSize = new Size(760, 500);
             if (page != null)
             {
                 page.Dock = DockStyle.Fill;

@@ -115,7 +115,8 @@ namespace ZenviLio
             // 
             // errordata
             // 
-            this.errordata.Location = new System.Drawing.Point(12, 161);
+            // Below the activation box, which would hide it; SetActivateState(true) moves it up.
+            this.errordata.Location = new System.Drawing.Point(12, 355);
             this.errordata.Name = "errordata";
             this.errordata.Size = new System.Drawing.Size(397, 100);
             this.errordata.TabIndex = 5;
