@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Windows.Forms;
 using CacheRightClient;
 using InetMgr;
@@ -121,7 +122,9 @@ namespace CacheRight.Tests
             RichTextBox text = editor.Controls.OfType<RichTextBox>().Single();
             Find<Button>(find, "btn_findnext").PerformClick();
             Assert.Equal(0, text.SelectionStart);
-            Find<Button>(find, "btn_findnext").PerformClick();
+            // F3 in the text box, as the keyboard hands it on.
+            Message f3 = Message.Create(text.Handle, 0x100, (IntPtr)Keys.F3, IntPtr.Zero);
+            typeof(Control).GetMethod("ProcessKeyMessage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(text, new object[] { f3 });
             Assert.Equal(4, text.SelectionStart);
             Answer("OK");
             Find<Button>(find, "btn_findnext").PerformClick();
