@@ -13,11 +13,9 @@ namespace Microsoft.Web.Management.Client
     {
         public ModuleInfo(string name, Type serviceType)
         {
-            Name = name;
             ServiceType = serviceType;
         }
 
-        public string Name { get; private set; }
         /// <summary>The management service of the module's provider.</summary>
         public Type ServiceType { get; private set; }
     }

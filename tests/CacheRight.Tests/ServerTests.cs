@@ -14,7 +14,7 @@ namespace CacheRight.Tests
     {
         const string Site = "Default Web Site";
 
-        internal static PropertyBag Bag(params object[] values)
+        static PropertyBag Bag(params object[] values)
         {
             PropertyBag bag = new PropertyBag();
             for (int i = 0; i < values.Length; i++)
