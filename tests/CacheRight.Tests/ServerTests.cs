@@ -122,6 +122,19 @@ namespace CacheRight.Tests
             Assert.True(util.RemoveRegKey(@"SOFTWARE\Melvevio", "Copy", "True"));
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Melvevio\Copy"));
             Assert.False(util.RemoveRegKey(@"SOFTWARE\Melvevio", "Copy", "true"));
+            Assert.False(util.CpyRegfolderFrmTo(@"SOFTWARE\Melvevio\Missing", @"SOFTWARE\Melvevio\Copy"));
+
+            // After the first run the event source exists already; failures are still logged.
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Root, "eventlog"));
+            System.Diagnostics.EventLog.CreateEventSource("P80InstallUtil", "Application");
+            try
+            {
+                Assert.False(new RegistryUtil().RemoveRegKey(@"SOFTWARE\Melvevio", "Missing", "false"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
         }
 
         [Fact]

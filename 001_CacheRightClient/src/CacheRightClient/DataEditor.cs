@@ -223,7 +223,10 @@ namespace CacheRightClient
             myMsgPrompt.Controls.Add(pictureBox1);
 
             myMsgPrompt.StartPosition = FormStartPosition.CenterParent;
-            return myMsgPrompt.ShowDialog(this.Owner);
+            DialogResult result = myMsgPrompt.ShowDialog(this.Owner);
+            // A form shown modally is not disposed when it closes.
+            myMsgPrompt.Dispose();
+            return result;
         }
 
         #endregion
@@ -260,7 +263,8 @@ namespace CacheRightClient
             if (iSearch >=0)
             {
                 richtxtbox.SelectionColor = Color.Black;
-                int iSearchLen = errorline.Length;
+                // The match is the trimmed line, so its length is the trimmed length.
+                int iSearchLen = errorline.Trim().Length;
                 richtxtbox.Select(iSearch, iSearchLen);
                 // Move the next search past this match, so two error lines with the same text
                 // select successive occurrences instead of the first one twice.
@@ -296,8 +300,8 @@ namespace CacheRightClient
 
         private void on_closing(object sender, FormClosingEventArgs e)
         {
-            //make find dlg close before data editor closed.
-            if (_fd != null && _fd.IsDisposed == false)
+            //make find dlg close before data editor closed, unless the closing was cancelled.
+            if (!e.Cancel && _fd != null && _fd.IsDisposed == false)
                 _fd.Close();
         }
 

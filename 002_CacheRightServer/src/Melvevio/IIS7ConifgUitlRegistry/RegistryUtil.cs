@@ -15,12 +15,9 @@ namespace Melvevio.IIS7ConifgUitlRegistry
         {
             String source = "P80InstallUtil";
             eLog = new System.Diagnostics.EventLog();
-            // The source name is set only when it does not already exist; otherwise eLog keeps no
-            // source.
-            if (!System.Diagnostics.EventLog.SourceExists(source))
-            {
-                eLog.Source = source;
-            }
+            // The source is set whether or not it exists yet, so WriteEntry in the catch blocks
+            // always has one.
+            eLog.Source = source;
 
         }
 
@@ -33,7 +30,7 @@ namespace Melvevio.IIS7ConifgUitlRegistry
         /// <returns></returns>
         public bool RemoveRegKey(String sRootValue, String sDelSubkey, String sDelSub)
         {
-            Microsoft.Win32.RegistryKey rootKey;
+            Microsoft.Win32.RegistryKey rootKey = null;
 
             try
             {
@@ -61,6 +58,7 @@ namespace Melvevio.IIS7ConifgUitlRegistry
                     Microsoft.Win32.RegistryKey key1 = rootKey.OpenSubKey(sDelSubkey);
                     // Throws when the subkey is missing; the catch logs it and returns false.
                     string[] subkeynames = key1.GetSubKeyNames();
+                    key1.Close();
                     if (subkeynames.Length == 0)
                     {
                         rootKey.DeleteSubKey(sDelSubkey);
@@ -71,6 +69,11 @@ namespace Melvevio.IIS7ConifgUitlRegistry
             {
                 eLog.WriteEntry(es.Message, System.Diagnostics.EventLogEntryType.Warning);
                 return false;
+            }
+            finally
+            {
+                if (rootKey != null)
+                    rootKey.Close();
             }
             return true;
         }
@@ -83,22 +86,32 @@ namespace Melvevio.IIS7ConifgUitlRegistry
         /// <returns></returns>
         public bool CpyRegfolderFrmTo(String sFromValue, String sToValue)
         {
-            RegistryKey registrykeyfrom;
-            RegistryKey registrykeyto;
+            RegistryKey registrykeyfrom = null;
+            RegistryKey registrykeyto = null;
             try
             {
                 // The source is opened writable even though it is only read; a missing source
-                // gives null, and RecurseCreate then logs the error and returns false.
+                // gives null, and RecurseCreate then logs the error and the copy returns false.
                 registrykeyfrom = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(sFromValue, true);
                 // CreateSubKey opens the target if it exists. Copied values overwrite others, and
                 // extra target values or keys are kept.
                 registrykeyto = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(sToValue);
-                this.RecurseCreate(registrykeyfrom, registrykeyto);
+                if (!this.RecurseCreate(registrykeyfrom, registrykeyto))
+                {
+                    return false;
+                }
             }
             catch (Exception ex)
             {
                 eLog.WriteEntry(ex.Message, System.Diagnostics.EventLogEntryType.Warning);
                 return false;
+            }
+            finally
+            {
+                if (registrykeyfrom != null)
+                    registrykeyfrom.Close();
+                if (registrykeyto != null)
+                    registrykeyto.Close();
             }
             return true;
         }
@@ -111,15 +124,14 @@ namespace Melvevio.IIS7ConifgUitlRegistry
         /// <returns></returns>
         public bool RecurseCreate(RegistryKey Frmkey, RegistryKey Tokey)
         {
+            bool bcopied = true;
             try
             {
                 string[] valuenames = Frmkey.GetValueNames();
                 foreach (string valuename in valuenames)
                 {
-                    // Values are copied by name, but GetValue without options expands
-                    // REG_EXPAND_SZ data and SetValue infers the type from the object, so the type
-                    // may change.
-                    Tokey.SetValue(valuename, Frmkey.GetValue(valuename));
+                    // Values are copied by name with their data unexpanded and their own type.
+                    Tokey.SetValue(valuename, Frmkey.GetValue(valuename, null, RegistryValueOptions.DoNotExpandEnvironmentNames), Frmkey.GetValueKind(valuename));
                 }
 
                 string[] subkeynames = Frmkey.GetSubKeyNames();
@@ -130,10 +142,12 @@ namespace Melvevio.IIS7ConifgUitlRegistry
                     // kept at any depth.
                     registrykeyto = Tokey.CreateSubKey(subkey);
                     registrykeyfrom = Frmkey.OpenSubKey(subkey);
-                    // The result of the recursive call is ignored, so a failure in a subtree does
-                    // not stop its siblings from being copied.
-                    this.RecurseCreate(registrykeyfrom, registrykeyto);
-
+                    // A failure in a subtree does not stop its siblings from being copied, but the
+                    // copy then returns false.
+                    bcopied = this.RecurseCreate(registrykeyfrom, registrykeyto) && bcopied;
+                    registrykeyto.Close();
+                    if (registrykeyfrom != null)
+                        registrykeyfrom.Close();
                 }
             }
             catch (Exception ex)
@@ -141,7 +155,7 @@ namespace Melvevio.IIS7ConifgUitlRegistry
                 eLog.WriteEntry(ex.Message, System.Diagnostics.EventLogEntryType.Warning);
                 return false;
             }          
-            return true;
+            return bcopied;
         }
     }
 }
