@@ -24,11 +24,11 @@ namespace CacheRightServer
                 return null;
             }
             string site = (string)pbdata[1];
-            string objiss;
+            string siteid;
             try
             {
-                ServerManager mgmgnr = new ServerManager();
-                Configuration config = mgmgnr.GetApplicationHostConfiguration();
+                ServerManager serverManager = new ServerManager();
+                Configuration config = serverManager.GetApplicationHostConfiguration();
                 ConfigurationSection sitesSection = config.GetSection("system.applicationHost/sites");
                 ConfigurationElementCollection sitesCollection = sitesSection.GetCollection();
                 foreach (ConfigurationElement siteelem in sitesCollection)
@@ -37,7 +37,7 @@ namespace CacheRightServer
                     if (String.Compare(siteelem.GetAttributeValue("name").ToString(), site) == 0)
                     {
                         ConfigurationElementCollection siteappsCol = siteelem.GetCollection();
-                        objiss = siteelem.GetAttributeValue("id").ToString();
+                        siteid = siteelem.GetAttributeValue("id").ToString();
                         // The site element's child collection holds application elements; other
                         // tags are skipped.
                         foreach (ConfigurationElement appelem in siteappsCol)
@@ -49,12 +49,12 @@ namespace CacheRightServer
                                 {
                                     // Environment variables in physicalPath are expanded so that
                                     // values such as %SystemDrive% resolve to a real folder.
-                                    string phypath = Environment.ExpandEnvironmentVariables((vdelem.Attributes["physicalPath"].Value).ToString());
+                                    string phypath = Environment.ExpandEnvironmentVariables(vdelem.Attributes["physicalPath"].Value.ToString());
                                     // Only the first virtual directory of the first application is
                                     // used, since the method returns inside the loop. Result: 0 =
                                     // folder, 1 = site id.
                                     ret.Add(0, phypath);
-                                    ret.Add(1, objiss);
+                                    ret.Add(1, siteid);
                                     return ret;
                                 }
                             }
@@ -73,7 +73,6 @@ namespace CacheRightServer
         [ModuleServiceMethod(PassThrough = true)]
         public void SaveRulesFile(PropertyBag pbdata)
         {
-            PropertyBag ret = new PropertyBag();
             if (pbdata == null || 2 != pbdata.Count)
             {
                 return ;
@@ -93,8 +92,8 @@ namespace CacheRightServer
                 {
                     // Text from the client uses bare LF line endings; they become CRLF before
                     // writing. A text that already holds CRLF would end up with CR CR LF.
-                    String crfilecontecnt = crulefile.Replace("\n", "\r\n");
-                    outfile.Write(crfilecontecnt);
+                    String crfilecontent = crulefile.Replace("\n", "\r\n");
+                    outfile.Write(crfilecontent);
                 }
 
             }
@@ -119,8 +118,8 @@ namespace CacheRightServer
             
             try
             {
-                ServerManager mgmgnr = new ServerManager();
-                Configuration config = mgmgnr.GetApplicationHostConfiguration();
+                ServerManager serverManager = new ServerManager();
+                Configuration config = serverManager.GetApplicationHostConfiguration();
                 ConfigurationSection sitesSection = config.GetSection("system.applicationHost/sites");
                 ConfigurationElementCollection sitesCollection = sitesSection.GetCollection();
                 foreach (ConfigurationElement siteelem in sitesCollection)
@@ -139,7 +138,7 @@ namespace CacheRightServer
                                     {
                                         // The rules file always sits directly in the virtual
                                         // directory's folder under the fixed name rules.cr.
-                                        string phypath = Environment.ExpandEnvironmentVariables((vdelem.Attributes["physicalPath"].Value).ToString()) + "\\rules.cr";
+                                        string phypath = Environment.ExpandEnvironmentVariables(vdelem.Attributes["physicalPath"].Value.ToString()) + "\\rules.cr";
                                         // Any answer except Cancel overwrites the file with the
                                         // template before it is read, so the returned text is the
                                         // template, not earlier edits.
@@ -179,18 +178,16 @@ namespace CacheRightServer
         public void SaveConfigSettings(PropertyBag pbdata)
         {
             // Index 2 is the site id that names the registry subkey. Indexes 0 and 1 are read
-            // again directly from pbdata below.
+            // directly from pbdata below.
             if (pbdata == null || 3 != pbdata.Count)
             {
                 return ;
             }
-            string osite = (string)pbdata[0];
-            string oweb = (string)pbdata[1];
-            string appid = (string)pbdata[2];
+            string siteid = (string)pbdata[2];
             
             try
             {
-                string sKeyName = "SOFTWARE\\Melvevio\\CacheRight\\Value\\Sites\\" + appid;
+                string sKeyName = "SOFTWARE\\Melvevio\\CacheRight\\Value\\Sites\\" + siteid;
                 RegistryKey settingskey = Registry.LocalMachine.OpenSubKey(sKeyName, true);
                 // Nothing is created: settings are saved only for sites whose key already exists.
                 if (settingskey == null)
@@ -225,23 +222,22 @@ namespace CacheRightServer
             {
                 return null;
             }
-            string osite = (string)pbdata[0];
-            string oweb = (string)pbdata[1];
+            string site = (string)pbdata[1];
             
-            // If no site matches, appid stays null and the key below becomes the Sites key itself.
-            string appid = null;
+            // If no site matches, siteid stays null and the key below becomes the Sites key itself.
+            string siteid = null;
             try
             {
-                ServerManager mgmgnr = new ServerManager();
-                Configuration config = mgmgnr.GetApplicationHostConfiguration();
+                ServerManager serverManager = new ServerManager();
+                Configuration config = serverManager.GetApplicationHostConfiguration();
                 ConfigurationSection sitesSection = config.GetSection("system.applicationHost/sites");
                 ConfigurationElementCollection sitesCollection = sitesSection.GetCollection();
                 foreach (ConfigurationElement siteelem in sitesCollection)
                 {
                     // The site is looked up by the name in index 1, not index 0.
-                    if (siteelem.GetAttributeValue("name").ToString() == oweb)
+                    if (siteelem.GetAttributeValue("name").ToString() == site)
                     {
-                        appid = siteelem.GetAttributeValue("id").ToString();
+                        siteid = siteelem.GetAttributeValue("id").ToString();
                         break;
                     }
                 }
@@ -253,7 +249,7 @@ namespace CacheRightServer
           
             try
             {
-                string sKeyName = "SOFTWARE\\Melvevio\\CacheRight\\Value\\Sites\\" + appid;
+                string sKeyName = "SOFTWARE\\Melvevio\\CacheRight\\Value\\Sites\\" + siteid;
                 RegistryKey settingskey = Registry.LocalMachine.OpenSubKey(sKeyName);
                 if (settingskey == null)
                 {
@@ -307,7 +303,7 @@ namespace CacheRightServer
                 // apart from an error list.
                 ret.Add(0, "Exception Occured");
                 ret.Add(1, ex.Message);
-                ret.Add(2, ex.StackTrace.ToString());
+                ret.Add(2, ex.StackTrace);
                 return ret;
             }
             // errlist is null or holds the checker's findings for the file.
@@ -337,7 +333,7 @@ namespace CacheRightServer
             {
                 ret.Add(0, "Exception Occured");
                 ret.Add(1, ex.Message);
-                ret.Add(2, ex.StackTrace.ToString());
+                ret.Add(2, ex.StackTrace);
                 return ret;
             }
             ret.Add(0, errlist);
@@ -358,8 +354,8 @@ namespace CacheRightServer
             string site = (string)pbdata[1];
             try
             {
-                ServerManager mgmgnr = new ServerManager();
-                Configuration config = mgmgnr.GetApplicationHostConfiguration();
+                ServerManager serverManager = new ServerManager();
+                Configuration config = serverManager.GetApplicationHostConfiguration();
                 ConfigurationSection sitesSection = config.GetSection("system.applicationHost/sites");
                 ConfigurationElementCollection sitesCollection = sitesSection.GetCollection();
                 foreach (ConfigurationElement siteelem in sitesCollection)
@@ -376,9 +372,9 @@ namespace CacheRightServer
                                 {
                                     if (String.Compare(vdelem.ElementTagName, "virtualDirectory", true) == 0)
                                     {
-                                        string phypath = Environment.ExpandEnvironmentVariables((vdelem.Attributes["physicalPath"].Value).ToString()) + "\\rules.cr";
-                                        bool fileexst = File.Exists(phypath);
-                                        ret.Add(0, fileexst);
+                                        string phypath = Environment.ExpandEnvironmentVariables(vdelem.Attributes["physicalPath"].Value.ToString()) + "\\rules.cr";
+                                        bool fileexists = File.Exists(phypath);
+                                        ret.Add(0, fileexists);
                                         return ret;
                                     }
                                 }
@@ -397,7 +393,6 @@ namespace CacheRightServer
         [ModuleServiceMethod(PassThrough = true)]
         public void CreateRulesFile(PropertyBag pbdata)
         {
-            PropertyBag ret = new PropertyBag();
             if (pbdata == null || 2 != pbdata.Count)
             {
                 return;
@@ -428,8 +423,8 @@ namespace CacheRightServer
             try
             {
                 string fullpath = Path.GetFullPath(path);
-                ServerManager mgmgnr = new ServerManager();
-                Configuration config = mgmgnr.GetApplicationHostConfiguration();
+                ServerManager serverManager = new ServerManager();
+                Configuration config = serverManager.GetApplicationHostConfiguration();
                 ConfigurationSection sitesSection = config.GetSection("system.applicationHost/sites");
                 foreach (ConfigurationElement siteelem in sitesSection.GetCollection())
                 {
@@ -439,7 +434,7 @@ namespace CacheRightServer
                             continue;
                         foreach (ConfigurationElement vdelem in appelem.GetCollection())
                         {
-                            string vdpath = Environment.ExpandEnvironmentVariables((vdelem.Attributes["physicalPath"].Value).ToString());
+                            string vdpath = Environment.ExpandEnvironmentVariables(vdelem.Attributes["physicalPath"].Value.ToString());
                             string rulespath = Path.GetFullPath(Path.Combine(vdpath, "rules.cr"));
                             if (String.Equals(fullpath, rulespath, StringComparison.OrdinalIgnoreCase))
                                 return true;
@@ -455,47 +450,47 @@ namespace CacheRightServer
         }
 
         /// <summary>
-        /// Overwrites s1 with the installed sample rules.cr from the ProgFiles folder when it
+        /// Overwrites rulespath with the installed sample rules.cr from the ProgFiles folder when it
         /// exists, or otherwise with a built-in commented template. If the product's Value key is
         /// missing, nothing is written.
         /// </summary>
-        public void makerulesfile(string s1)
+        public void makerulesfile(string rulespath)
         {
-            string mystring;
-            bool frmeg = true;
-            RegistryKey newKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Melvevio\\CacheRight\\Value");
-            if (newKey != null)
+            string template;
+            bool usebuiltin = true;
+            RegistryKey valuekey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Melvevio\\CacheRight\\Value");
+            if (valuekey != null)
             {
-                string sKeyName = (string)newKey.GetValue("ProgFiles");
+                string templatepath = (string)valuekey.GetValue("ProgFiles");
                 // Throws if the ProgFiles value is absent, because the cast then gives null.
-                if (sKeyName.Length > 0)
+                if (templatepath.Length > 0)
                 {
                     // Adds a trailing backslash so that, for example, C:\App becomes
                     // C:\App\rules.cr.
-                    if (sKeyName[sKeyName.Length - 1] != '\\')
-                        sKeyName = sKeyName + "\\";
-                    sKeyName = sKeyName + "rules.cr";
-                    if (File.Exists(sKeyName))
+                    if (templatepath[templatepath.Length - 1] != '\\')
+                        templatepath = templatepath + "\\";
+                    templatepath = templatepath + "rules.cr";
+                    if (File.Exists(templatepath))
                     {
-                        System.IO.StreamReader objstream1 = new System.IO.StreamReader(sKeyName);
-                        mystring = objstream1.ReadToEnd();
+                        System.IO.StreamReader objstream1 = new System.IO.StreamReader(templatepath);
+                        template = objstream1.ReadToEnd();
                         objstream1.Close();
-                        System.IO.StreamWriter objstream = new System.IO.StreamWriter(s1);
-                        objstream.Write(mystring);
+                        System.IO.StreamWriter objstream = new System.IO.StreamWriter(rulespath);
+                        objstream.Write(template);
                         objstream.Close();
-                        frmeg = false;
+                        usebuiltin = false;
                     }
                 }
             }
             else
             {
                 // No product key means no template either; the target file is left as it is.
-                frmeg = false;
+                usebuiltin = false;
             }
 
-            if (frmeg)
+            if (usebuiltin)
             {
-                System.IO.StreamWriter objstream = new System.IO.StreamWriter(s1);
+                System.IO.StreamWriter objstream = new System.IO.StreamWriter(rulespath);
                 // The whole template is one brace-delimited comment, so the rules parser reads it
                 // as an empty rule set.
                 objstream.Write("{ This is a CacheRight rules file (rules.cr).   It contains the CacheRight rules for a single Web site.  Comments (like this one) can occur anywhere in it, as long as they are placed inside curly braces.  \r\n" +
