@@ -8,12 +8,12 @@ namespace CacheRightClient
     //Client Service
     class CacheRightClientProxy : P80ActManagerClientProxy
     {
-        public PropertyBag GetSiteInfo(Microsoft.Web.Management.Server.PropertyBag pbdata)
+        public PropertyBag GetSiteInfo(PropertyBag pbdata)
         {
             return (PropertyBag)Invoke("GetSiteInfo", new object[] { pbdata });
         }
 
-        public PropertyBag GetRulesFile(Microsoft.Web.Management.Server.PropertyBag pbdata)
+        public PropertyBag GetRulesFile(PropertyBag pbdata)
         {
             return (PropertyBag)Invoke("GetRulesFile", new object[] { pbdata });
         }
@@ -48,7 +48,7 @@ namespace CacheRightClient
         /// </summary>
         public PropertyBag DoesRuleFileExists(PropertyBag pbdata)
         {
-            return (PropertyBag)(Invoke("DoesRuleFileExists", new object[] { pbdata }));
+            return (PropertyBag)Invoke("DoesRuleFileExists", new object[] { pbdata });
         }
 
         public void CreateRulesFile(PropertyBag pbdata)

@@ -62,7 +62,7 @@ namespace CacheRightClient
             // Keep the highlighted error or find match visible while a message box or the find
             // dialog has focus.
             richtxtbox.HideSelection = false;
-            richtxtbox.ModifiedChanged += new EventHandler(OnrechtxtboxMC);
+            richtxtbox.ModifiedChanged += new EventHandler(OnRichtxtboxModifiedChanged);
             richtxtbox.Dock = DockStyle.Fill;
             Controls.Add(richtxtbox);
             EditText = edata;
@@ -89,14 +89,14 @@ namespace CacheRightClient
             string message = (string)propertybag[0];
             // A result with no '\r' is a single message shown as information. Otherwise only the
             // parts containing "Line" are treated as errors.
-            string[] massage = message.Split('\r');
-            if (massage.Length == 1)
+            string[] messages = message.Split('\r');
+            if (messages.Length == 1)
             {
                 MessageBox.Show(message, "CacheRight Rules Syntax Validator", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 return;
             }
             
-            foreach (string strerr in massage)
+            foreach (string strerr in messages)
             {
                 if (strerr.IndexOf("Line") != -1)
                 {
@@ -104,7 +104,7 @@ namespace CacheRightClient
                     // The second comma-separated part of an error line, minus its first seven
                     // characters, must parse as an integer, or Convert.ToInt32 throws.
                     int iline = Convert.ToInt32(words[1].Substring(7));
-                    HighLightText((--iline));
+                    HighLightText(--iline);
                     MessageBox.Show("Compilation error\r\n\r\n" + strerr, "CacheRight Rules Syntax Validator", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
@@ -127,7 +127,7 @@ namespace CacheRightClient
             this.Close();
         }
 
-        private void OnrechtxtboxMC(object sender, EventArgs e)
+        private void OnRichtxtboxModifiedChanged(object sender, EventArgs e)
         {
             bDataChange = true;        
         }
@@ -296,7 +296,6 @@ namespace CacheRightClient
         #endregion
         
         #region FindDialog Event
-        //begine to make the findinrichtxt form as a nodlg 
 
         private void on_closing(object sender, FormClosingEventArgs e)
         {
@@ -314,7 +313,6 @@ namespace CacheRightClient
             if (e.KeyCode == Keys.F3 && _fd != null)
                 _fd.findnextstring();
         }
-        //end to make the findinrichtxt form as a nodlg 
         #endregion
 
         protected override void Dispose(bool disposing)
